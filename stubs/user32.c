@@ -170,8 +170,6 @@ static DWORD path_count(void)
 int GetDisplayConfigBufferSizes(DWORD flags, DWORD *numPathArrayElements, DWORD *numModeInfoArrayElements)
 {
     (void)flags;
-    if (!numPathArrayElements || !numModeInfoArrayElements)
-        return ERROR_INVALID_PARAMETER;
     *numPathArrayElements = path_count();
     *numModeInfoArrayElements = 2 * path_count();
     return ERROR_SUCCESS;
