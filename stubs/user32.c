@@ -147,38 +147,38 @@ int EnumDisplaySettingsA(const char *device, DWORD modeNum, DEVMODEA *devMode)
 
 int ChangeDisplaySettingsA(DEVMODEA *devMode, DWORD flags)
 {
+    DEVMODEA mode;
     (void)flags;
-    DWORD width = get_number("width", 1280), height = get_number("height", 800), orientation = get_number("orientation", 0);
+    EnumDisplaySettingsA(NULL, ENUM_CURRENT_SETTINGS, &mode);
     if (devMode) {
         if (devMode->dmFields & DM_PELSWIDTH)
-            width = devMode->dmPelsWidth;
+            mode.dmPelsWidth = devMode->dmPelsWidth;
         if (devMode->dmFields & DM_PELSHEIGHT)
-            height = devMode->dmPelsHeight;
+            mode.dmPelsHeight = devMode->dmPelsHeight;
         if (devMode->dmFields & DM_DISPLAYORIENTATION)
-            orientation = devMode->dmDisplayOrientation;
+            mode.dmDisplayOrientation = devMode->dmDisplayOrientation;
     }
-    return set_mode(width, height, orientation) ? DISP_CHANGE_SUCCESSFUL : DISP_CHANGE_FAILED;
+    return set_mode(mode.dmPelsWidth, mode.dmPelsHeight, mode.dmDisplayOrientation) ? DISP_CHANGE_SUCCESSFUL : DISP_CHANGE_FAILED;
 }
 
 /* One path for a single display, two for clone and extend; two modes a path. */
-static DWORD path_count(void)
+static DWORD path_count(DWORD topology)
 {
-    DWORD topology = get_topology();
     return topology == 2 || topology == 4 ? 2 : 1;
 }
 
 int GetDisplayConfigBufferSizes(DWORD flags, DWORD *numPathArrayElements, DWORD *numModeInfoArrayElements)
 {
     (void)flags;
-    *numPathArrayElements = path_count();
-    *numModeInfoArrayElements = 2 * path_count();
+    *numPathArrayElements = path_count(get_topology());
+    *numModeInfoArrayElements = 2 * *numPathArrayElements;
     return ERROR_SUCCESS;
 }
 
 int QueryDisplayConfig(DWORD flags, DWORD *numPathArrayElements, void *pathArray,
                        DWORD *numModeInfoArrayElements, void *modeInfoArray, DWORD *currentTopologyId)
 {
-    DWORD topology = get_topology(), paths = path_count();
+    DWORD topology = get_topology(), paths = path_count(topology);
     if ((flags == QDC_DATABASE_CURRENT) != (currentTopologyId != NULL))
         return ERROR_INVALID_PARAMETER;
     if (topology == 0)
