@@ -34,6 +34,7 @@ namespace LogonDisplayControl
             }
 
             Microsoft.Win32.RegistryKey key = reg_key.OpenSubKey(registry_path, false);
+            reg_key.Close();
 
             if (key == null)
             {
@@ -52,6 +53,7 @@ namespace LogonDisplayControl
             {
                 // nothing
             }
+            key.Close();
 
 
             // Only exactly 1 enables forced logging. Any other number disables it.
@@ -573,16 +575,18 @@ namespace LogonDisplayControl
                 int count = 0;
                 try
                 {
-                    ManagementObjectSearcher moitor = new ManagementObjectSearcher("select DeviceID , Status from Win32_PnPEntity where service=\"monitor\"");
-
-                    foreach (ManagementObject info in moitor.Get())
+                    using (ManagementObjectSearcher moitor = new ManagementObjectSearcher("select DeviceID , Status from Win32_PnPEntity where service=\"monitor\""))
+                    using (ManagementObjectCollection monitors = moitor.Get())
                     {
-                        // Only monitor devices whose Status is "OK" are counted, so disconnected
-                        // or errored entries are excluded. Any WMI exception returns the count
-                        // gathered so far.
-                        if (info["Status"].ToString() == "OK")
+                        foreach (ManagementObject info in monitors)
                         {
-                            count++;
+                            // Only monitor devices whose Status is "OK" are counted, so disconnected
+                            // or errored entries are excluded. Any WMI exception returns the count
+                            // gathered so far.
+                            if (info["Status"].ToString() == "OK")
+                            {
+                                count++;
+                            }
                         }
                     }
                 }
@@ -694,6 +698,7 @@ namespace LogonDisplayControl
             protected override void OnClosed(EventArgs e)
             {
                 LogWriter<LogonDisplayControlForm>.log_info("enter", "OnClosed");
+                Microsoft.Win32.SystemEvents.PowerModeChanged -= new Microsoft.Win32.PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
                 Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= new EventHandler(SystemEvents_DisplaySettingsChanged);
                 Microsoft.Win32.SystemEvents.SessionSwitch -= new Microsoft.Win32.SessionSwitchEventHandler(SystemEvents_SessionSwitch);
                 LogWriter<LogonDisplayControlForm>.log_info("quit", "OnClosed");
@@ -725,17 +730,18 @@ namespace LogonDisplayControl
                     }
                     FileStream fs = new FileStream(path + @"\ServiceLog" + sessionID + ".txt", create ? FileMode.Create : FileMode.OpenOrCreate, FileAccess.Write);
 
-                    StreamWriter strm = new StreamWriter(fs);
+                    using (StreamWriter strm = new StreamWriter(fs))
+                    {
+                        // Seeking to the end makes OpenOrCreate append rather than overwrite from the
+                        // start.
+                        strm.BaseStream.Seek(0, SeekOrigin.End);
 
-                    // Seeking to the end makes OpenOrCreate append rather than overwrite from the
-                    // start.
-                    strm.BaseStream.Seek(0, SeekOrigin.End);
+                        strm.WriteLine(message + "    " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\n");
 
-                    strm.WriteLine(message + "    " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\n");
+                        strm.Flush();
 
-                    strm.Flush();
-
-                    strm.Close();
+                        strm.Close();
+                    }
                 }
                 catch
                 {
