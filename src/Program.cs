@@ -18,7 +18,7 @@ namespace LogonDisplayControl
 
         private static bool is_write_log()
         {
-            bool _isWriteLogMode = false;
+            bool isWriteLogMode = false;
 
             Microsoft.Win32.RegistryKey reg_key = null;
 
@@ -59,10 +59,10 @@ namespace LogonDisplayControl
             // Only exactly 1 enables forced logging. Any other number disables it.
             if (val == (int)1)
             {
-                _isWriteLogMode = true;
+                isWriteLogMode = true;
             }
             
-            return _isWriteLogMode;
+            return isWriteLogMode;
         }
         
 
@@ -74,9 +74,9 @@ namespace LogonDisplayControl
         [STAThread]
         static void Main()
         {
-            bool _isWriteLogMode = is_write_log();
+            bool isWriteLogMode = is_write_log();
 
-            if (_isWriteLogMode)
+            if (isWriteLogMode)
             {
                 string dir = @"C:\Users\Public\T100HANDEBUG";
 
@@ -86,18 +86,18 @@ namespace LogonDisplayControl
             }
             else
             {
-                string rec = string.Empty;
+                string logMode = string.Empty;
                 try
                 {
                     // A missing or unreadable setting falls to the default case, which leaves
                     // logging uninitialised.
-                    rec = LogonDisplayControl.Properties.Settings.Default.STRING_LOG_MODE.ToLower();
+                    logMode = LogonDisplayControl.Properties.Settings.Default.STRING_LOG_MODE.ToLower();
                 }
                 catch
                 {
                 }
 
-                switch (rec)
+                switch (logMode)
                 {
                     case "console":
                         Logger.init_for_console_mode();
@@ -575,8 +575,8 @@ namespace LogonDisplayControl
                 int count = 0;
                 try
                 {
-                    using (ManagementObjectSearcher moitor = new ManagementObjectSearcher("select DeviceID , Status from Win32_PnPEntity where service=\"monitor\""))
-                    using (ManagementObjectCollection monitors = moitor.Get())
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select DeviceID , Status from Win32_PnPEntity where service=\"monitor\""))
+                    using (ManagementObjectCollection monitors = searcher.Get())
                     {
                         foreach (ManagementObject info in monitors)
                         {
@@ -605,29 +605,29 @@ namespace LogonDisplayControl
                 // whatever ChangeDisplaySettings returns.
                 int res = -1;
 
-                WinApi.DEVMODE d3;
-                d3 = new WinApi.DEVMODE();
+                WinApi.DEVMODE devMode;
+                devMode = new WinApi.DEVMODE();
 
                 // Index -1 asks for the current settings of the default display. When reading
                 // fails, or the display already has the requested orientation, nothing is changed
                 // and -105 is returned.
-                if (WinApi.User_32.EnumDisplaySettings(null, -1, ref d3) != 0 && d3.dmDisplayOrientation != rotate)
+                if (WinApi.User_32.EnumDisplaySettings(null, -1, ref devMode) != 0 && devMode.dmDisplayOrientation != rotate)
                 {
                     // Width and height are swapped only when the orientation moves between the
                     // landscape pair (0, 2) and the portrait pair (1, 3). For example, 1920x1080
                     // at 0 becomes 1080x1920 at 1, while 0 to 2 keeps 1920x1080.
-                    if ((rotate == 0 || rotate == 2) && (d3.dmDisplayOrientation == 1 || d3.dmDisplayOrientation == 3) || (rotate == 1 || rotate == 3) && (d3.dmDisplayOrientation == 0 || d3.dmDisplayOrientation == 2))
+                    if ((rotate == 0 || rotate == 2) && (devMode.dmDisplayOrientation == 1 || devMode.dmDisplayOrientation == 3) || (rotate == 1 || rotate == 3) && (devMode.dmDisplayOrientation == 0 || devMode.dmDisplayOrientation == 2))
                     {
-                        uint tt = d3.dmPelsHeight;
-                        d3.dmPelsHeight = d3.dmPelsWidth;
-                        d3.dmPelsWidth = tt;
+                        uint height = devMode.dmPelsHeight;
+                        devMode.dmPelsHeight = devMode.dmPelsWidth;
+                        devMode.dmPelsWidth = height;
                     }
-                    d3.dmDisplayOrientation = rotate;
+                    devMode.dmDisplayOrientation = rotate;
                     res = -2;
                     // Flags 0 apply the mode for the running session only. The result is the
                     // ChangeDisplaySettings code, so 0 means success and -2 only survives if the
                     // call throws.
-                    res = WinApi.User_32.ChangeDisplaySettings(ref d3, 0);
+                    res = WinApi.User_32.ChangeDisplaySettings(ref devMode, 0);
                 }
                 else
                 {
