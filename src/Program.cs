@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.InteropServices; // DllImport
@@ -20,7 +19,7 @@ namespace LogonDisplayControl
         {
             bool isWriteLogMode = false;
 
-            Microsoft.Win32.RegistryKey reg_key = null;
+            Microsoft.Win32.RegistryKey reg_key;
 
             // On a 64-bit OS the 64-bit view is opened explicitly, so a 32-bit process reads the
             // same key as native tools instead of the redirected one.
@@ -57,7 +56,7 @@ namespace LogonDisplayControl
 
 
             // Only exactly 1 enables forced logging. Any other number disables it.
-            if (val == (int)1)
+            if (val == 1)
             {
                 isWriteLogMode = true;
             }
@@ -116,13 +115,12 @@ namespace LogonDisplayControl
                 }
             }
 
-            uint sessionId = 0;
             // This is the console session id, which can differ from the session this process runs
             // in. It is used only for logging.
-            sessionId = WTSGetActiveConsoleSessionId();
+            uint sessionId = WTSGetActiveConsoleSessionId();
             Logger.log_info(string.Concat("Session ID : " , sessionId), "Program", "Main");
             
-            bool createdNew = true;
+            bool createdNew;
             // The named mutex allows one running instance. Holding it in the using block keeps it
             // owned for as long as Application.Run lasts.
             using (Mutex mutex = new Mutex(true, AppName, out createdNew))
@@ -601,12 +599,11 @@ namespace LogonDisplayControl
             /// <param name="rotate">0,2;1,3,Landscape, LandscapeFlipped,Portrait Down,Portrait</param>
             private static int SetRotate(uint rotate)
             {
-                // Return values are -1 initially, -105 when no change is attempted, and otherwise
-                // whatever ChangeDisplaySettings returns.
-                int res = -1;
+                // The result is -105 when no change is attempted, and otherwise whatever
+                // ChangeDisplaySettings returns.
+                int res;
 
-                WinApi.DEVMODE devMode;
-                devMode = new WinApi.DEVMODE();
+                WinApi.DEVMODE devMode = new WinApi.DEVMODE();
 
                 // Index -1 asks for the current settings of the default display. When reading
                 // fails, or the display already has the requested orientation, nothing is changed
@@ -623,10 +620,8 @@ namespace LogonDisplayControl
                         devMode.dmPelsWidth = height;
                     }
                     devMode.dmDisplayOrientation = rotate;
-                    res = -2;
                     // Flags 0 apply the mode for the running session only. The result is the
-                    // ChangeDisplaySettings code, so 0 means success and -2 only survives if the
-                    // call throws.
+                    // ChangeDisplaySettings code, so 0 means success.
                     res = WinApi.User_32.ChangeDisplaySettings(ref devMode, 0);
                 }
                 else
@@ -708,7 +703,7 @@ namespace LogonDisplayControl
 
             public static void ShowLog(string message, string sessionID, bool create)
             {
-                String path = string.Format(@"C:\Users\Public\{0}", AppName); ;
+                String path = string.Format(@"C:\Users\Public\{0}", AppName);
 
                 try
                 {

@@ -80,8 +80,8 @@ namespace LogonDisplayControl
             /// </summary>
             public static DISPLAYCONFIG_TOPOLOGY_ID Get_Display_State()
             {
-                uint numPath = 0;
-                uint numMode = 0;
+                uint numPath;
+                uint numMode;
 
                 if (GetDisplayConfigBufferSizes(QDC_DATABASE_CURRENT, out numPath, out numMode) != 0)
                 {
